@@ -77,6 +77,12 @@ namespace Barnes
 
         #endregion
 
+        // Code page 1251, which GetPage decodes with, needs this provider on .NET.
+        static Barnes()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
+
         /// <summary>
         /// An ISBN-10 or ISBN-13 query fetches one detail page. Any other text is treated as a
         /// title search, and every distinct ISBN on the result page is then fetched and parsed. A
