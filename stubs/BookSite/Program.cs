@@ -41,7 +41,7 @@ namespace BookSite
         /// <summary>
         /// Starts answering on every address at the port, one request at a time, in the background.
         /// </summary>
-        public static HttpListener Start(int port)
+        public static void Start(int port)
         {
             List<Book> books = JsonSerializer.Deserialize<List<Book>>(
                 File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "catalogue.json")));
@@ -53,7 +53,6 @@ namespace BookSite
                 while (true)
                     Serve(listener.GetContext(), books);
             });
-            return listener;
         }
 
         private static void Serve(HttpListenerContext context, List<Book> books)
