@@ -93,9 +93,9 @@ namespace BookSite
             return books.FirstOrDefault(b => b.Isbn == isbn || b.Isbn13 == isbn);
         }
 
-        private static string Link(string parameter, string value, string text)
+        private static string Link(string parameter, string text)
         {
-            return "<a href=\"" + Search + "results.asp?" + parameter + "=" + WebUtility.UrlEncode(value)
+            return "<a href=\"" + Search + "results.asp?" + parameter + "=" + WebUtility.UrlEncode(text)
                 + "\" class=\"\">" + text + "</a>";
         }
 
@@ -107,7 +107,7 @@ namespace BookSite
             {
                 "<html><head><title>Barnes&nbsp;&amp;&nbsp;Noble.com - Books: " + book.Title + "</title></head><body>",
                 "<h1>" + book.Title + "</h1>",
-                "<em class=\"nl\">by " + string.Join(", ", book.Authors.Select(a => Link("ATH", a, a))) + "</em>",
+                "<em class=\"nl\">by " + string.Join(", ", book.Authors.Select(a => Link("ATH", a))) + "</em>",
                 "<img border=\"0\" src=\"" + Images + book.Isbn13 + "s.jpg\" alt=\"Cover Image\" />",
                 book.PriceForm == 2
                     ? "<ul class=\"price-list3\"><li>Our Price: " + book.Price + "</li></ul>"
@@ -123,7 +123,7 @@ namespace BookSite
             lines.Add("<li class=\"pubDate\">Pub. Date: " + book.PubDate + "</li>");
             lines.Add("<li>Edition Number: " + book.Edition + "</li>");
             if (!string.IsNullOrEmpty(book.Series))
-                lines.Add("<li>Series: " + Link("SER", book.Series, book.Series) + "</li>");
+                lines.Add("<li>Series: " + Link("SER", book.Series) + "</li>");
             lines.Add("</ul>");
             lines.Add("<div class=\"synopsis\"><h3>Synopsis</h3>");
             lines.AddRange(book.Synopsis.Select(p => "<p>" + p + "</p>"));
