@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Web;
 
 namespace Barnes
@@ -54,7 +55,7 @@ namespace Barnes
         private const string regSerie = "Series:\\W*<a href=\".*?\" class=\"\">(.*?)</a>";
         /// <summary>
         /// These patterns use no Singleline option, so they only match within one line. ParsePage
-        /// strips CRLF before applying the synopsis and TOC patterns for that reason.
+        /// strips line breaks before applying the synopsis and TOC patterns for that reason.
         /// </summary>
         private const string regDescription = "<h3>Synopsis</h3>(.*?)</div>";
         private const string regTOC = "<div id=\"toc\".*?>(.*?)</div>";
@@ -94,14 +95,12 @@ namespace Barnes
             {
                 if (CheckISBN10(strQueryItem) || CheckISBN13(strQueryItem))
                 {
-                    // The query goes into the URL unencoded, so spaces or ampersands in a title
-                    // change the request.
-                    GetPage(strBarnesSearchISBN + strQueryItem);
+                    GetPage(strBarnesSearchISBN + strQueryItem.Replace("-", string.Empty));
                     ParsePage();
                 }
                 else
                 {
-                    GetPage(strBarnesSearchTitle + strQueryItem);
+                    GetPage(strBarnesSearchTitle + HttpUtility.UrlEncode(strQueryItem));
                     FindListISBNs();
                     foreach (string isbn in listIsbns)
                     {
@@ -305,14 +304,17 @@ namespace Barnes
                 result.SmallImage = FindItemsWebPage(regSmallImage);
 
                 string pubDate = FindItemsWebPage(regDate);
-                // DateTime.Parse throws on an empty or unrecognized date, and this is not caught,
-                // so a page without a publication date aborts the whole constructor. Parsing uses
-                // the current culture.
-                result.PublicationDate = DateTime.Parse(pubDate).ToString("yyyy-MM-dd");
+                // Read in the invariant (US) form whatever the current culture. A missing date stays
+                // empty and an unrecognized one is kept as written.
+                DateTime date;
+                if (DateTime.TryParse(pubDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out date))
+                    result.PublicationDate = date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                else
+                    result.PublicationDate = pubDate.Trim();
 
                 // This must run before the TOC and synopsis lookups, because those patterns stop
                 // at line breaks.
-                sbBarnes.Replace("\r\n", string.Empty);
+                sbBarnes.Replace("\r\n", string.Empty).Replace("\n", string.Empty);
                 string toc = FindItemsWebPage(Barnes.regTOC);
                 result.TOC = HttpUtility.HtmlEncode(toc);
 
@@ -335,9 +337,8 @@ namespace Barnes
                     }
                 }
                 // These GetPage calls overwrite sbBarnes, so every field taken from the detail
-                // page must be read before this point. The first query string contains spaces
-                // around the equals sign, unlike the second.
-                GetPage(Barnes.LargeImage + result.ISBN13 + "&MICTID = 27");
+                // page must be read before this point.
+                GetPage(Barnes.LargeImage + result.ISBN13 + "&MICTID=27");
                 result.LargeImage = FindItemsWebPage(Barnes.regLargeImage);
 
                 GetPage(Barnes.LargeImage + result.ISBN13 + "&MICTID=28");
@@ -408,12 +409,13 @@ namespace Barnes
         }
 
         /// <summary>
-        /// Unlike the ISBN-10 check, this one does not remove hyphens. Odd positions have weight 1
+        /// Like the ISBN-10 check, this one accepts hyphens. Odd positions have weight 1
         /// and even positions weight 3, and the check digit brings the total to a multiple of 10.
         /// For example, 9780306406157: the sum is 93, and 10 - 3 = 7.
         /// </summary>
         private static bool CheckISBN13(string isbn13)
         {
+            isbn13 = isbn13.Replace("-", string.Empty);
             if (isbn13.Length != 13)
                 return false;
 

@@ -244,25 +244,24 @@ namespace Barnes
         }
         
         /// <summary>
-        /// Equality depends only on ProductId. Because scraped results never set it, any two of
-        /// them compare equal. A non-Result argument throws InvalidCastException, and null throws
-        /// NullReferenceException.
+        /// Results with the same ProductId are equal. Scraped results never set it, so each of
+        /// them equals only itself. A non-Result argument throws InvalidCastException, and null
+        /// throws NullReferenceException.
         /// </summary>
         public override bool Equals(object obj)
         {
             Result r = (Result)obj;
-            if (r.ProductId == this.ProductId)
+            if (r == this || (r.ProductId != null && r.ProductId == this.ProductId))
                 return true;
             return false;
         }
 
         /// <summary>
-        /// Uses the reference-based hash, so two results that Equals treats as equal can still land
-        /// in different hash buckets.
+        /// Follows Equals: the ProductId's hash when it is set, else the reference-based hash.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return ProductId != null ? ProductId.GetHashCode() : base.GetHashCode();
         }
     }
 }

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -41,6 +43,8 @@ namespace Barnes.Tests
         [InlineData("9780306406157")]
         public void LooksUpOneBookByIsbn(string isbn)
         {
+            // The site writes US dates, which a day-first culture must not swap.
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             XmlNode item = Assert.Single(Items(isbn));
             const string images = "http://search.barnesandnoble.com/images/9780306406157";
             string[] expected =
@@ -64,6 +68,7 @@ namespace Barnes.Tests
             XmlNode[] items = Items("algorithms");
             Assert.Equal(new[] { "1", "2" }, items.Select(item => item.Attributes["ID"].Value));
             Assert.Equal(new[] { "9780306406157", "9781558608320" }, Texts(items, "ISBN13"));
+            Assert.Equal(new[] { "9781558608320" }, Texts(Items("algorithms & data"), "ISBN13"));
         }
 
         [Fact]
@@ -76,6 +81,7 @@ namespace Barnes.Tests
             XmlNode onlyIsbn13 = Assert.Single(Items("9781934562789"));
             Assert.Equal("1934562785", onlyIsbn13["ISBN"].InnerText);
             Assert.Equal("$9.99", onlyIsbn13["FormattedPrice"].InnerText);
+            Assert.Equal(string.Empty, onlyIsbn13["PublicationDate"].InnerText);
         }
 
         [Fact]
@@ -105,6 +111,15 @@ namespace Barnes.Tests
         public void ChecksIsbn10(string isbn, bool valid)
         {
             Assert.Equal(valid, Barnes.CheckISBN10(isbn));
+        }
+
+        [Fact]
+        public void ResultsWithoutProductIdAreDistinct()
+        {
+            Result first = new Result(), second = new Result();
+            List<Result> results = new List<Result> { first, second };
+            results.Remove(second);
+            Assert.Same(first, Assert.Single(results));
         }
     }
 }

@@ -120,7 +120,8 @@ namespace BookSite
                 lines.Add("<li>ISBN-13: <a href=\"" + Search + "isbninquiry.asp?ISBN=" + book.Isbn13 + "\">" + book.Isbn13 + "</a></li>");
             lines.Add("<li>Format: " + book.Binding + ", " + book.Pages + "pp</li>");
             lines.Add("<li class=\"publisher\">Publisher: " + book.Publisher + "</li>");
-            lines.Add("<li class=\"pubDate\">Pub. Date: " + book.PubDate + "</li>");
+            if (!string.IsNullOrEmpty(book.PubDate))
+                lines.Add("<li class=\"pubDate\">Pub. Date: " + book.PubDate + "</li>");
             lines.Add("<li>Edition Number: " + book.Edition + "</li>");
             if (!string.IsNullOrEmpty(book.Series))
                 lines.Add("<li>Series: " + Link("SER", book.Series) + "</li>");
