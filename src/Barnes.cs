@@ -180,20 +180,18 @@ namespace Barnes
 
         /// <summary>
         /// The element is created through xml, so the document must exist before this is called.
-        /// Despite the local variable's name, this builds any child element.
         /// </summary>
         private void CreateNode(XmlElement xmlElem, string ElementName, string InnerText)
         {
             if (xmlElem == null)
                 throw new ArgumentNullException("xmlElem");
 
-            XmlElement xmlerErrorMessage;
-            xmlerErrorMessage = xml.CreateElement(ElementName);
-            xmlerErrorMessage.InnerText = InnerText;
+            XmlElement xmlChild = xml.CreateElement(ElementName);
+            xmlChild.InnerText = InnerText;
             // Normalize merges adjacent text nodes. A single InnerText assignment produces at most
             // one node.
-            xmlerErrorMessage.Normalize();
-            xmlElem.AppendChild(xmlerErrorMessage);
+            xmlChild.Normalize();
+            xmlElem.AppendChild(xmlChild);
         }
 
         /// <summary>
@@ -267,8 +265,7 @@ namespace Barnes
             Regex regexPage = new Regex(regex);
             if (regexPage.IsMatch(sbBarnes.ToString()))
             {
-                Match mIsbn = regexPage.Match(sbBarnes.ToString());
-                sresult = mIsbn.Groups[1].Value;
+                sresult = regexPage.Match(sbBarnes.ToString()).Groups[1].Value;
             }
             return sresult;
         }
