@@ -23,7 +23,7 @@ namespace Barnes
         // Main URL
         private const string strBarnesSearchISBN = "http://search.barnesandnoble.com/booksearch/isbninquiry.asp?ISBN=";
         private const string strBarnesSearchTitle = "http://search.barnesandnoble.com/booksearch/results.asp?WRD=";
-        private const string LargeImage = "http://search.barnesandnoble.com/booksearch/imageviewer.asp?ean=";
+        private const string strBarnesImageViewer = "http://search.barnesandnoble.com/booksearch/imageviewer.asp?ean=";
 
         //Search Description
         private static readonly string strDescription = "Barnes&Noble.com";
@@ -335,10 +335,10 @@ namespace Barnes
                 }
                 // These GetPage calls overwrite sbBarnes, so every field taken from the detail
                 // page must be read before this point.
-                GetPage(Barnes.LargeImage + result.ISBN13 + "&MICTID=27");
+                GetPage(Barnes.strBarnesImageViewer + result.ISBN13 + "&MICTID=27");
                 result.LargeImage = FindItemsWebPage(Barnes.regLargeImage);
 
-                GetPage(Barnes.LargeImage + result.ISBN13 + "&MICTID=28");
+                GetPage(Barnes.strBarnesImageViewer + result.ISBN13 + "&MICTID=28");
                 result.BackImage = FindItemsWebPage(Barnes.regBackImage);
 
                 listResults.Add(result);
