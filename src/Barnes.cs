@@ -291,7 +291,7 @@ namespace Barnes
                 result.Edition = FindItemsWebPage(regEdition).Trim();
                 result.FormatedPrice = FindItemsWebPage(regPrice).Trim();
                 if (string.IsNullOrEmpty(result.FormatedPrice))
-                    result.FormatedPrice = FindItemsWebPage(regPriceType2.Trim());
+                    result.FormatedPrice = FindItemsWebPage(regPriceType2).Trim();
                 result.Binding = FindItemsWebPage(regBinding).Trim();
                 result.Serie = FindItemsWebPage(regSerie).Trim();
                 result.NumberOfPages = FindItemsWebPage(regNumberofPages).Trim();
